@@ -1,0 +1,81 @@
+namespace SecretOfTheStars.Companion;
+
+/// <summary>
+/// A vertical stack of controls. A column placed in a scrolling panel takes that panel's width;
+/// labels wrap to the column, rules, pictures, docked boxes and nested columns stretch across it,
+/// and hidden children take no room.
+/// </summary>
+internal sealed class PageColumn : Panel
+{
+    private readonly Dictionary<Control, int> spacing = new();
+    private bool arranging;
+
+    public PageColumn()
+    {
+        BackColor = Theme.Canvas;
+        Margin = Padding.Empty;
+    }
+
+    public void Add(Control control, int spaceBelow)
+    {
+        spacing[control] = spaceBelow;
+        control.VisibleChanged += (_, _) => PerformLayout();
+        control.TextChanged += (_, _) => { if (control is Label) PerformLayout(); };
+        Controls.Add(control);
+    }
+
+    protected override void OnParentChanged(EventArgs e)
+    {
+        base.OnParentChanged(e);
+        if (Parent is ScrollableControl { AutoScroll: true } host)
+        {
+            // The vertical scroll bar's width is always left free, so the column never makes its
+            // host scroll sideways.
+            void Fit() => Width = Math.Max(0, host.ClientSize.Width - SystemInformation.VerticalScrollBarWidth);
+            host.Resize += (_, _) => Fit();
+            Fit();
+        }
+    }
+
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        PerformLayout();
+    }
+
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+        // While a page is hidden its children report hidden too, so the stack waits until it is
+        // shown.
+        if (arranging || !Visible) return;
+        arranging = true;
+        try
+        {
+            int width = ClientSize.Width, y = 0;
+            foreach (Control child in Controls)
+            {
+                if (!child.Visible) continue;
+                if (child is Label label)
+                {
+                    label.AutoSize = false;
+                    var text = TextRenderer.MeasureText(label.Text, label.Font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
+                    label.Size = new Size(width, label.Text.Length == 0 ? 0 : text.Height + 2);
+                }
+                else if (child.Dock != DockStyle.None || child is PageColumn or SceneStrip || child.GetType() == typeof(Panel))
+                    child.Width = width;
+                else if (child is FlowLayoutPanel row)
+                {
+                    // A row of buttons wraps onto further lines when the column is narrower.
+                    row.AutoSize = false;
+                    row.Width = width;
+                    row.PerformLayout();
+                    row.Height = row.Controls.Cast<Control>().Where(c => c.Visible).Select(c => c.Bounds.Bottom + c.Margin.Bottom).DefaultIfEmpty(0).Max();
+                }
+                child.Location = new Point(0, y);
+                y += child.Height + (spacing.TryGetValue(child, out int below) ? below : 0);
+            }
+            Height = y;
+        }
+        finally { arranging = false; }
+    }
+}
