@@ -71,6 +71,8 @@ internal sealed class PageColumn : Panel
                     row.PerformLayout();
                     row.Height = row.Controls.Cast<Control>().Where(c => c.Visible).Select(c => c.Bounds.Bottom + c.Margin.Bottom).DefaultIfEmpty(0).Max();
                 }
+                else if (child.AutoSize)
+                    child.Size = child.GetPreferredSize(new Size(width, 0));
                 child.Location = new Point(0, y);
                 y += child.Height + (spacing.TryGetValue(child, out int below) ? below : 0);
             }

@@ -98,7 +98,7 @@ internal static class Program
                     process.Kill(true);
                     throw new TimeoutException("Launch verification exceeded 60 seconds; the diagnostic child was stopped.");
                 }
-                var result = new { launchMode = launchTest, process.ExitCode, output = output.GetAwaiter().GetResult(), error = error.GetAwaiter().GetResult() };
+                var result = new { launchMode = launchTest, exit_code = process.ExitCode, output = output.GetAwaiter().GetResult(), error = error.GetAwaiter().GetResult() };
                 // Without --report, the file goes to the snapshot's profile directory. For source
                 // profiles that is the run copy.
                 File.WriteAllText(
@@ -260,7 +260,7 @@ internal static class Program
                     form.Refresh();
                     // The bitmap covers the whole form, border included.
                     using var bitmap = new System.Drawing.Bitmap(form.Width, form.Height);
-                    form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(System.Drawing.Point.Empty, bitmap.Size));
+                    WindowPicture.Draw(form, bitmap);
                     bitmap.Save(Path.Combine(capture, page + ".png"));
                 };
                 // The timer starts only after the window exists, so the first capture draws a real
