@@ -214,7 +214,7 @@ public sealed class MainForm : Form
             achievementSummary.Text = $"{count} / {AchievementCatalog.Length} unlocked";
             achievementNote.Text = "Progress is stored outside game saves. Loading an advanced save establishes a baseline; it does not award old milestones. Scripted test sessions do not earn achievements. Native 0.5.13 or newer records progress.";
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or JsonException
             or InvalidOperationException or KeyNotFoundException)
         {
             achievementSummary.Text = "Local progress unavailable";

@@ -38,7 +38,7 @@ public sealed class JobTests : IDisposable
     {
         Assert.Equal(0, companion.Run("--capture", companion.PathOf("captures")).ExitCode);
         foreach (string page in new[] { "play", "setup", "display", "audio", "controls", "hotkeys", "enhancements", "saves" })
-            using (var picture = new System.Drawing.Bitmap(companion.PathOf("captures", page + ".png")))
+            using (var picture = new Bitmap(companion.PathOf("captures", page + ".png")))
                 Assert.True(picture.Width >= 1120 && picture.Height >= 760);
     }
 
