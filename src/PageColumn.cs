@@ -63,14 +63,7 @@ internal sealed class PageColumn : Panel
                 }
                 else if (child.Dock != DockStyle.None || child is PageColumn or SceneStrip || child.GetType() == typeof(Panel))
                     child.Width = width;
-                else if (child is FlowLayoutPanel row)
-                {
-                    // A row of buttons wraps onto further lines when the column is narrower.
-                    row.AutoSize = false;
-                    row.Width = width;
-                    row.PerformLayout();
-                    row.Height = row.Controls.Cast<Control>().Where(c => c.Visible).Select(c => c.Bounds.Bottom + c.Margin.Bottom).DefaultIfEmpty(0).Max();
-                }
+                // A parent sizes its auto-sized children; a row of buttons wraps to the column.
                 else if (child.AutoSize)
                     child.Size = child.GetPreferredSize(new Size(width, 0));
                 child.Location = new Point(0, y);

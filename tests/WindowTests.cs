@@ -3,9 +3,9 @@ using System.Text.Json;
 namespace SecretOfTheStars.Companion.Tests;
 
 /// <summary>
-/// The Achievements page, opened in the real window on a profile's local progress file.
+/// The real window: its page layout, and the Achievements page on a profile's local progress file.
 /// </summary>
-public sealed class AchievementTests : IDisposable
+public sealed class WindowTests : IDisposable
 {
     private readonly Companion companion = new();
 
@@ -45,5 +45,27 @@ public sealed class AchievementTests : IDisposable
     public void ProgressOfAnotherGameIsUnavailable()
     {
         Assert.Contains("Local progress unavailable", ShowAchievements("another-game"));
+    }
+
+    [Fact]
+    public void NoPageScrollsSidewaysOrClipsAControlAtEitherWindowSize()
+    {
+        using var form = new MainForm(companion.Root) { StartPosition = FormStartPosition.Manual, Location = new Point(-30000, -30000), ShowInTaskbar = false };
+        form.Show();
+        foreach (var size in new[] { new Size(1120, 760), new Size(950, 650) })
+        {
+            form.ClientSize = size;
+            foreach (string page in new[] { "play", "setup", "display", "audio", "controls", "hotkeys", "enhancements", "achievements", "saves" })
+            {
+                form.ShowPage(page);
+                form.PerformLayout();
+                var view = All(form).OfType<Panel>().Single(p => p.Visible && p.AutoScroll);
+                var clipped = All(view).Where(c => c is ComboBox or TextBox or NumericUpDown or Button && c.Visible)
+                    .Where(c => view.PointToClient(c.Parent!.PointToScreen(c.Location)).X + c.Width > view.ClientSize.Width).Select(c => c.AccessibleName);
+                Assert.False(view.HorizontalScroll.Visible, page);
+                Assert.Empty(clipped);
+            }
+        }
+        form.Close();
     }
 }
