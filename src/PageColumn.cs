@@ -64,7 +64,7 @@ internal sealed class PageColumn : Panel
                 else if (child.Dock != DockStyle.None || child is PageColumn or SceneStrip || child.GetType() == typeof(Panel))
                     child.Width = width;
                 // A parent sizes its auto-sized children; a row of buttons wraps to the column.
-                else if (child.AutoSize)
+                else if (child.AutoSize && child is not TextBoxBase)
                     child.Size = child.GetPreferredSize(new Size(width, 0));
                 child.Location = new Point(0, y);
                 y += child.Height + (spacing.TryGetValue(child, out int below) ? below : 0);
