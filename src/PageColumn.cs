@@ -20,7 +20,7 @@ internal sealed class PageColumn : Panel
     {
         spacing[control] = spaceBelow;
         control.VisibleChanged += (_, _) => PerformLayout();
-        control.TextChanged += (_, _) => { if (control is Label) PerformLayout(); };
+        if (control is Label) control.TextChanged += (_, _) => PerformLayout();
         Controls.Add(control);
     }
 

@@ -177,7 +177,7 @@ public static class ProfileService
         try { HotkeyCatalog.Validate(settings, loaded); }
         catch (ArgumentException exception) { return new(false, exception.Message); }
         Version? version = NativeVersion(snapshot);
-        foreach (var field in changed.Where(f => f.Requires is not null && (version is null || version < f.Requires)))
+        foreach (var field in changed.Where(f => f.Requires is not null && !AtLeast(version, f.Requires)))
             return new(false, $"Changing {field.Key} needs foundation {field.Requires} or newer. Build or select a newer compilation on Setup.");
         const string StaleMessage = "Profile files changed since they were loaded. Refresh and apply again.";
         if (snapshot.Files.Values.Any(file => !Unchanged(file))) return new(false, StaleMessage);
@@ -238,10 +238,11 @@ public static class ProfileService
         return new(false, message);
     }
 
-    public static bool SupportsQol(ProfileSnapshot snapshot) => NativeVersion(snapshot) is { } version && version >= Qol;
-    public static bool SupportsNavigationMap(ProfileSnapshot snapshot) => NativeVersion(snapshot) is { } version && version >= Map;
-    public static bool SupportsEncounterRate(ProfileSnapshot snapshot) => NativeVersion(snapshot) is { } version && version >= Encounter;
-    public static bool SupportsJournalPossession(ProfileSnapshot snapshot) => NativeVersion(snapshot) is { } version && version >= Possession;
+    public static bool SupportsQol(ProfileSnapshot snapshot) => AtLeast(NativeVersion(snapshot), Qol);
+    public static bool SupportsNavigationMap(ProfileSnapshot snapshot) => AtLeast(NativeVersion(snapshot), Map);
+    public static bool SupportsEncounterRate(ProfileSnapshot snapshot) => AtLeast(NativeVersion(snapshot), Encounter);
+    public static bool SupportsJournalPossession(ProfileSnapshot snapshot) => AtLeast(NativeVersion(snapshot), Possession);
+    private static bool AtLeast(Version? version, Version required) => version is not null && version >= required;
 
     /// <summary>
     /// The version of the native build: a source profile's receipt, or the owner installation's

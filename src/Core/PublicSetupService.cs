@@ -186,16 +186,18 @@ public static class PublicSetupService
         RejectLinkedPath(profiles);
         string profile = Path.Combine(profiles, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
         Directory.CreateDirectory(Path.Combine(profile, "saves"));
-        void Copy(string source, string target)
+        void Copy(string source, string target, string sha256)
         {
             RejectLinkedPath(source);
             File.Copy(source, target, false);
-            if (HashFile(target) != HashFile(source)) throw new IOException("A copied build file did not verify: " + target);
+            if (HashFile(target) != sha256) throw new IOException("A copied build file did not verify: " + target);
         }
-        Copy(Path.Combine(buildFolder, "build", Executable), Path.Combine(profile, Executable));
-        if (HashFile(Path.Combine(profile, Executable)) != build.ExecutableSha256) throw new IOException("The copied executable does not match the build receipt.");
+        Copy(Path.Combine(buildFolder, "build", Executable), Path.Combine(profile, Executable), build.ExecutableSha256);
         foreach (string name in new[] { "config.ini", "foundation.ini", "keybinds.ini" })
-            if (File.Exists(Path.Combine(buildFolder, "profile", name))) Copy(Path.Combine(buildFolder, "profile", name), Path.Combine(profile, name));
+        {
+            string source = Path.Combine(buildFolder, "profile", name);
+            if (File.Exists(source)) Copy(source, Path.Combine(profile, name), HashFile(source));
+        }
         byte[] manifest = JsonSerializer.SerializeToUtf8Bytes(new SourceProfile(build.ReceiptPath, receiptSha256, rom, build.ExecutableSha256, "7931b53c4968d9cf3fffeabf3e7f5f21d2ecf3a0"));
         string manifestPath = Path.Combine(profile, "source-profile.json");
         using (var stream = new FileStream(manifestPath, FileMode.CreateNew, FileAccess.Write, FileShare.None)) stream.Write(manifest, 0, manifest.Length);
@@ -239,7 +241,7 @@ public static class PublicSetupService
         }
         using (cancellationToken.Register(() => { try { process.Kill(true); } catch (Exception exception) when (exception is InvalidOperationException or AggregateException or System.ComponentModel.Win32Exception) { } }))
         {
-            await Task.WhenAll(Task.Run(() => Read(process.StandardOutput)), Task.Run(() => Read(process.StandardError))).ConfigureAwait(false);
+            await Task.WhenAll(Read(process.StandardOutput), Read(process.StandardError)).ConfigureAwait(false);
             await process.WaitForExitAsync().ConfigureAwait(false);
         }
         cancellationToken.ThrowIfCancellationRequested();
