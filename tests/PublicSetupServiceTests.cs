@@ -155,6 +155,16 @@ public sealed class PublicSetupServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task ARunningCompilationHoldsTheBuildLock()
+    {
+        companion.Write(Path.Combine("tools", "build_public_foundation.py"), "import time\ntime.sleep(2)\n");
+        Task<string> first = PublicSetupService.CompileAsync(companion.Root, "game.sfc", null);
+        await Assert.ThrowsAnyAsync<IOException>(() => PublicSetupService.CompileAsync(companion.Root, "game.sfc", null));
+        await first;
+        await PublicSetupService.CompileAsync(companion.Root, "game.sfc", null);
+    }
+
+    [Fact]
     public void ABuildMatchesTheSourceOnlyAtItsRecordedCommit()
     {
         void Git(string arguments)

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -319,7 +318,7 @@ public static class ProfileService
 
     /// <summary>
     /// A game process counts when its executable lies in the profile or the root folder. A
-    /// process that cannot be read does not count.
+    /// process that exited meanwhile is skipped; one that cannot be read raises its error.
     /// </summary>
     public static bool IsGameRunning(ProfileSnapshot snapshot)
     {
@@ -334,7 +333,7 @@ public static class ProfileService
                         Path.GetFullPath(module).StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                         return true;
                 }
-                catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or NotSupportedException) { }
+                catch (InvalidOperationException) { }
             }
         }
         return false;

@@ -143,7 +143,7 @@ public static class ProfileUpdateService
         if (!ProfileService.Load(snapshot.RootDirectory, snapshot.ProfileDirectory).Readiness.Ready || !PublicSetupService.IsSourceProfile(snapshot.ProfileDirectory))
             throw new InvalidOperationException("Choose a ready isolated source profile. Owner installations are not imported by this action.");
     }
-    private static FileStream AcquireBuildLock(string root)
+    internal static FileStream AcquireBuildLock(string root)
     {
         var publicRoot = Path.Combine(root, "local", "companion-public"); PublicSetupService.RejectLinkedPath(publicRoot); Directory.CreateDirectory(publicRoot);
         var path = Path.Combine(publicRoot, "build.lock"); PublicSetupService.RejectLinkedPath(path);

@@ -226,6 +226,7 @@ public static class PublicSetupService
         RejectLinkedPath(builds);
         Directory.CreateDirectory(builds);
         string output = Path.Combine(builds, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
+        using var buildLock = ProfileUpdateService.AcquireBuildLock(root);
         var info = new ProcessStartInfo("python") { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
         foreach (string argument in new[] { Path.Combine(root, "tools", "build_public_foundation.py"), "--rom", rom, "--output", output })
             info.ArgumentList.Add(argument);
