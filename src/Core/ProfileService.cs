@@ -198,7 +198,7 @@ public static class ProfileService
             {
                 var file = snapshot.Files[Path.Combine(snapshot.ProfileDirectory, name)];
                 if (!file.Exists) continue;
-                backup ??= Path.Combine(snapshot.ProfileDirectory, "backups", $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
+                backup ??= Path.Combine(snapshot.ProfileDirectory, "backups", PublicSetupService.NewFolderName());
                 Directory.CreateDirectory(backup);
                 string copy = Path.Combine(backup, name);
                 File.WriteAllBytes(copy, file.Bytes!);

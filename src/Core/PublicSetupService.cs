@@ -60,6 +60,11 @@ public static class PublicSetupService
             throw new IOException("Linked paths are not used: " + path);
     }
 
+    /// <summary>
+    /// A new folder's name: the UTC time and eight random hexadecimal digits.
+    /// </summary>
+    internal static string NewFolderName() => $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}";
+
     public static bool IsSourceProfile(string directory) => File.Exists(Path.Combine(directory, "source-profile.json"));
 
     internal static SourceProfile ReadProfile(string directory)
@@ -184,7 +189,7 @@ public static class PublicSetupService
         string profiles = Path.Combine(root, "local", "companion-public", "profiles");
         RejectLinkedPath(Path.GetDirectoryName(profiles)!);
         RejectLinkedPath(profiles);
-        string profile = Path.Combine(profiles, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
+        string profile = Path.Combine(profiles, NewFolderName());
         Directory.CreateDirectory(Path.Combine(profile, "saves"));
         void Copy(string source, string target, string sha256)
         {
@@ -225,7 +230,7 @@ public static class PublicSetupService
         string builds = Path.Combine(root, "local", "source-builds");
         RejectLinkedPath(builds);
         Directory.CreateDirectory(builds);
-        string output = Path.Combine(builds, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
+        string output = Path.Combine(builds, NewFolderName());
         using var buildLock = ProfileUpdateService.AcquireBuildLock(root);
         var info = new ProcessStartInfo("python") { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
         foreach (string argument in new[] { Path.Combine(root, "tools", "build_public_foundation.py"), "--rom", rom, "--output", output })
