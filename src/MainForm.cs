@@ -1271,7 +1271,7 @@ public sealed class MainForm : Form
         ReloadProfile();
         RefreshUpdateState();
         ShowPage("play");
-        SetStatus("Source build selected", "Fresh isolated profile ready. Compilation is verified; gameplay remains unqualified. Start at the title to test it.", false);
+        if (snapshot is not null) SetStatus("Source build selected", "Fresh isolated profile ready. Compilation is verified; gameplay remains unqualified. Start at the title to test it.", false);
     }
 
     private void RefreshSourceBuilds()

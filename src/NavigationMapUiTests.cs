@@ -87,9 +87,9 @@ internal static class NavigationMapUiTests {
             var config=Path.Combine(local,"config.ini");
             if(state=="missing") File.WriteAllText(config,"[Graphics]\nRenderer=software\n[KeyMap]\nUnknown = Ctrl+Q ; keep\n[GamepadMap]\nUnknown = Back+Guide ; keep\n");
             else { var edits=new IniDocument(File.ReadAllBytes(config)); edits.Set("KeyMap","Map","M",false); edits.Set("GamepadMap","Map","Back+L3",false); File.WriteAllBytes(config,edits.ToBytes()); }
-            var foundation=Path.Combine(local,"foundation.ini"); File.WriteAllText(foundation,"[Enhancements]\n"+foundationText+"Unrelated = keep ; exact comment\n");
+            var foundation=Path.Combine(local,"foundation.ini"); File.WriteAllText(foundation,"[Enhancements]\n"+foundationText+"Unrelated = keep ; exact comment\n"); var foundationBefore=File.ReadAllBytes(foundation);
             using var localForm=new MainForm(root,local){StartPosition=FormStartPosition.Manual,Location=new Point(-30000,-30000),ShowInTaskbar=false}; localForm.Show();
-            localForm.ShowPage("enhancements"); var localMapBox=Find<CheckBox>(localForm,"Current-area map");var localObjectiveBox=Find<CheckBox>(localForm,"Show current objective on map"); var foundationBefore=File.ReadAllBytes(foundation);
+            localForm.ShowPage("enhancements"); var localMapBox=Find<CheckBox>(localForm,"Current-area map");var localObjectiveBox=Find<CheckBox>(localForm,"Show current objective on map");
             Require(state+" loads map setting without manufacturing files", localMapBox.Checked==restored && foundationBefore.SequenceEqual(File.ReadAllBytes(foundation)), ref cases);
             Require(state+" loads objective choice and preserves it while map is off", localObjectiveBox.Checked==restored && localObjectiveBox.Enabled==restored, ref cases);
             Require(state+" loads default map bindings with SELECT and legacy gestures intact", ProfileService.Load(root,local).Settings.HotkeyBindings["Map"]==new HotkeyBinding("M","Back+L3") && ProfileService.Load(root,local).Settings.LegacyControllerGestures, ref cases);

@@ -224,8 +224,8 @@ internal static class PublicSetupTests
     }
 
     // Reports progress synchronously on the calling thread so every line is
-    // counted before the build result is checked.
-    private sealed class InlineProgress(Action<string> action) : IProgress<string>
+    // handled before the build result is checked.
+    internal sealed class InlineProgress(Action<string> action) : IProgress<string>
     {
         public void Report(string value) => action(value);
     }

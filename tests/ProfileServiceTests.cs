@@ -71,6 +71,18 @@ public sealed class ProfileServiceTests : IDisposable
     }
 
     [Fact]
+    public void AnEmptyValueKeepsItsCommentAndUtf8TextStaysUtf8()
+    {
+        string profile = Profile("[Graphics]\nRenderer=  ; pick one\nDisplayAspect=café\n");
+        var snapshot = ProfileService.Load(companion.Root, profile);
+        Assert.Equal("", snapshot.Settings.Renderer);
+        Assert.Equal("café", snapshot.Settings.DisplayAspect);
+        var result = ProfileService.ApplyCore(snapshot, snapshot.Settings with { Renderer = "software", DisplayAspect = "4:3 naïve" }, () => false);
+        Assert.True(result.Success, result.Message);
+        Assert.Equal("[Graphics]\nRenderer=software  ; pick one\nDisplayAspect=4:3 naïve\n", File.ReadAllText(Path.Combine(profile, "config.ini")));
+    }
+
+    [Fact]
     public void LoadingAMissingProfileGivesDefaultsAndCreatesNothing()
     {
         var snapshot = ProfileService.Load(companion.Root);

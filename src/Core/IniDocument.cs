@@ -8,7 +8,11 @@ internal sealed class IniDocument
     private readonly byte[] prefix;
     private readonly List<Line> lines = new();
     private static readonly Regex Section = new(@"^\s*\[([^\]]+)\]\s*(?:[;#].*)?$", RegexOptions.CultureInvariant);
-    private static readonly Regex Key = new(@"^(\s*)([^=;#]+?)(\s*=\s*)(.*)$", RegexOptions.CultureInvariant);
+    /// <summary>
+    /// Spaces after "=" go with it unless they lead into a comment, so an empty value keeps its
+    /// comment.
+    /// </summary>
+    private static readonly Regex Key = new(@"^(\s*)([^=;#]+?)(\s*=(?:(?!\s+[;#])\s*)?)(.*)$", RegexOptions.CultureInvariant);
     /// <summary>
     /// Only ; or # preceded by whitespace starts a comment, so "a;b" stays a value.
     /// </summary>
@@ -16,13 +20,16 @@ internal sealed class IniDocument
     private sealed record Line(string Text, string Ending);
     public IniDocument(byte[] bytes)
     {
-        // Latin1 maps every byte to one char and back, so unedited text, UTF-8 included, is
-        // written back byte for byte; the BOM is kept in prefix and not decoded.
+        // Valid UTF-8 and Latin1, which maps every byte to one char and back, both write unedited
+        // text back byte for byte; the BOM is kept in prefix and not decoded.
         if (bytes.AsSpan().StartsWith(new byte[] { 0xff, 0xfe })) { prefix = new byte[] { 0xff, 0xfe }; encoding = new UnicodeEncoding(false, false, true); }
         else if (bytes.AsSpan().StartsWith(new byte[] { 0xfe, 0xff })) { prefix = new byte[] { 0xfe, 0xff }; encoding = new UnicodeEncoding(true, false, true); }
-        else { prefix = bytes.AsSpan().StartsWith(new byte[] { 0xef, 0xbb, 0xbf }) ? new byte[] { 0xef, 0xbb, 0xbf } : Array.Empty<byte>(); encoding = Encoding.Latin1; }
-        // UTF-16 decoding throws on invalid data rather than substituting characters.
-        string text = encoding.GetString(bytes, prefix.Length, bytes.Length - prefix.Length);
+        else { prefix = bytes.AsSpan().StartsWith(new byte[] { 0xef, 0xbb, 0xbf }) ? new byte[] { 0xef, 0xbb, 0xbf } : Array.Empty<byte>(); encoding = new UTF8Encoding(false, true); }
+        // UTF-16 and UTF-8 decoding throw on invalid data rather than substituting characters; a
+        // file that is not valid UTF-8 is read as Latin1.
+        string text;
+        try { text = encoding.GetString(bytes, prefix.Length, bytes.Length - prefix.Length); }
+        catch (DecoderFallbackException) when (encoding is UTF8Encoding) { encoding = Encoding.Latin1; text = encoding.GetString(bytes, prefix.Length, bytes.Length - prefix.Length); }
         for (int i = 0; i < text.Length;)
         {
             int start = i; while (i < text.Length && text[i] != '\r' && text[i] != '\n') i++;
@@ -56,7 +63,7 @@ internal sealed class IniDocument
     /// </summary>
     public void Set(string section, string key, string value, bool titleGlobal = false)
     {
-        bool replaced = false; int insertIndex = -1; bool inSection = false;
+        bool replaced = false; bool inSection = section.Length == 0; int insertIndex = inSection ? lines.Count : -1;
         for (int i = 0; i < lines.Count; i++)
         {
             var s = Section.Match(lines[i].Text);

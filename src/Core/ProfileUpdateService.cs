@@ -165,13 +165,18 @@ public static class ProfileUpdateService
         // byte-for-byte what was read under the lock.
         if (!File.ReadAllBytes(selection).AsSpan().SequenceEqual(expected)) throw new InvalidOperationException("Source selection changed during the operation. No selection was replaced.");
         var temp = selection + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { stream.Write(replacement); stream.Flush(true); }
-        // This is checked again because writing the temp file takes time. On failure the new
-        // profile folder stays on disk, unselected.
-        if (!File.ReadAllBytes(selection).AsSpan().SequenceEqual(expected)) throw new InvalidOperationException("Source selection changed before commit. The new profile is retained without selection.");
-        // File.Replace swaps the file contents in place. With a null backup path, no copy of the
-        // old selection is kept.
-        File.Replace(temp, selection, null);
+        try
+        {
+            using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { stream.Write(replacement); stream.Flush(true); }
+            // This is checked again because writing the temp file takes time. On failure the new
+            // profile folder stays on disk, unselected.
+            if (!File.ReadAllBytes(selection).AsSpan().SequenceEqual(expected)) throw new InvalidOperationException("Source selection changed before commit. The new profile is retained without selection.");
+            // File.Replace swaps the file contents in place. With a null backup path, no copy of the
+            // old selection is kept.
+            File.Replace(temp, selection, null);
+        }
+        // A refused or failed commit leaves no temp file behind.
+        finally { File.Delete(temp); }
     }
     internal static Dictionary<string, string> Inventory(string folder)
     {

@@ -212,9 +212,13 @@ public static class PublicSetupService
             string setup = Path.Combine(root, "local", "companion-public", "setup.json");
             RejectLinkedPath(setup);
             string temp = setup + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(new { profile }));
-            if (File.Exists(setup)) File.Replace(temp, setup, null);
-            else File.Move(temp, setup);
+            try
+            {
+                File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(new { profile }));
+                if (File.Exists(setup)) File.Replace(temp, setup, null);
+                else File.Move(temp, setup);
+            }
+            finally { File.Delete(temp); }
         }
         return profile;
     }
