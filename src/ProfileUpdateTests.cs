@@ -84,7 +84,7 @@ internal static class ProfileUpdateTests
         File.WriteAllText(junctionScript, "param([string]$Link,[string]$Target)\n$ErrorActionPreference='Stop'\nNew-Item -ItemType Junction -Path $Link -Target $Target | Out-Null\n");
         var junction = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-File", junctionScript, nestedLink, externalTarget }) junction.ArgumentList.Add(argument);
-        using (var linkProcess = Process.Start(junction) ?? throw new IOException("Junction fixture helper did not start.")) { var output1 = linkProcess.StandardOutput.ReadToEndAsync(); var error = linkProcess.StandardError.ReadToEndAsync(); if (!linkProcess.WaitForExit(15000)) { linkProcess.Kill(true); throw new TimeoutException("Junction fixture helper timed out."); } if (linkProcess.ExitCode != 0) throw new IOException("Junction fixture creation failed: " + error.GetAwaiter().GetResult()); output1.GetAwaiter().GetResult(); }
+        using (var linkProcess = Process.Start(junction) ?? throw new IOException("Junction fixture helper did not start.")) { var linkOutput = linkProcess.StandardOutput.ReadToEndAsync(); var error = linkProcess.StandardError.ReadToEndAsync(); if (!linkProcess.WaitForExit(15000)) { linkProcess.Kill(true); throw new TimeoutException("Junction fixture helper timed out."); } if (linkProcess.ExitCode != 0) throw new IOException("Junction fixture creation failed: " + error.GetAwaiter().GetResult()); linkOutput.GetAwaiter().GetResult(); }
         Throws("Nested junction refuses source profile traversal before copy", () => ProfileUpdateService.UpdateCore(source, receipt, () => false));
         Directory.Delete(nestedLink);
         Assert("Linked-path refusal preserves target selection and source data", Directory.Exists(externalTarget) && File.ReadAllBytes(selector).SequenceEqual(oldSelection) && Same(profile, sourceInventory));
@@ -221,9 +221,9 @@ internal static class ProfileUpdateTests
             var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var argument in new[] { "--root", isolated, "--profile", selectedProfile, "--launch-test", "Resume", "--save", Path.Combine(selectedProfile, "saves", "save7.sav"), "--verify-frames", "180", "--report", reportPath }) start.ArgumentList.Add(argument);
             using var process = Process.Start(start) ?? throw new IOException("Diagnostic child did not start.");
-            var output0 = process.StandardOutput.ReadToEndAsync(); var error0 = process.StandardError.ReadToEndAsync();
+            var childOutput = process.StandardOutput.ReadToEndAsync(); var childError = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(60000)) { process.Kill(true); throw new TimeoutException("Finite copied-checkpoint resume timed out."); }
-            output0.GetAwaiter().GetResult(); error0.GetAwaiter().GetResult();
+            childOutput.GetAwaiter().GetResult(); childError.GetAwaiter().GetResult();
             using var report = JsonDocument.Parse(File.ReadAllBytes(reportPath));
             Assert(label + " actual native copied-checkpoint launch exits successfully", process.ExitCode == 0 && report.RootElement.GetProperty("exit_code").GetInt32() == 0);
             var attemptFolder = Directory.EnumerateDirectories(Path.Combine(isolated, "local", "runs")).Single(p => !priorRuns.Contains(p));

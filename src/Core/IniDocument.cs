@@ -78,9 +78,9 @@ internal sealed class IniDocument
             var k = Key.Match(lines[i].Text);
             if (k.Success && (titleGlobal || inSection) && k.Groups[2].Value.Trim().Equals(key, titleGlobal ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase))
             {
-                var oldValue = k.Groups[4].Value; var value_match = Value.Match(oldValue); var oldRaw = value_match.Groups[1].Value;
+                var oldValue = k.Groups[4].Value; var valueMatch = Value.Match(oldValue); var oldRaw = valueMatch.Groups[1].Value;
                 string leading = oldRaw[..(oldRaw.Length - oldRaw.TrimStart().Length)], trailing = oldRaw[oldRaw.TrimEnd().Length..];
-                lines[i] = lines[i] with { Text = k.Groups[1].Value + k.Groups[2].Value + k.Groups[3].Value + leading + value + trailing + value_match.Groups[2].Value };
+                lines[i] = lines[i] with { Text = k.Groups[1].Value + k.Groups[2].Value + k.Groups[3].Value + leading + value + trailing + valueMatch.Groups[2].Value };
                 replaced = true;
             }
         }

@@ -45,8 +45,8 @@ public static class ProfileUpdateService
             // These three files are written fresh for the target build below. Copying them would
             // make the later non-overwriting writes fail.
             if (relative is "source-profile.json" or "update-history.json" || relative == "SecretOfTheStarsSNESRecomp.exe") continue;
-            var source = Path.Combine(setupRoot, relative); var target2 = Path.Combine(final, relative); Directory.CreateDirectory(Path.GetDirectoryName(target2)!); File.Copy(source, target2, false);
-            if (PublicSetupService.HashFile(target2) != hash) throw new IOException("Profile copy verification failed. The old profile remains selected.");
+            var source = Path.Combine(setupRoot, relative); var destination = Path.Combine(final, relative); Directory.CreateDirectory(Path.GetDirectoryName(destination)!); File.Copy(source, destination, false);
+            if (PublicSetupService.HashFile(destination) != hash) throw new IOException("Profile copy verification failed. The old profile remains selected.");
         }
         stage?.Invoke("copied");
         var exe = Path.Combine(final, "SecretOfTheStarsSNESRecomp.exe"); File.Copy(Path.Combine(Path.GetDirectoryName(target.ReceiptPath)!, "build", "SecretOfTheStarsSNESRecomp.exe"), exe, false);
