@@ -917,7 +917,7 @@ public sealed class MainForm : Form
             combo.DropDownStyle = ComboBoxStyle.DropDown;
             combo.AccessibleName = title + (column == 1 ? " keyboard" : " controller");
             combo.Margin = new(0, 0, 10, 8);
-            combo.Items.AddRange(((System.Collections.IEnumerable)(column == 1 ? HotkeyCatalog.KeyboardChoices : HotkeyCatalog.ControllerChoices)).Cast<object>().ToArray());
+            combo.Items.AddRange(column == 1 ? HotkeyCatalog.KeyboardChoices : HotkeyCatalog.ControllerChoices);
             var get = column == 1 ? keyboard : controller;
             var set = column == 1 ? setKeyboard : setController;
             populate.Add(s => combo.Text = get(s));
@@ -1218,10 +1218,7 @@ public sealed class MainForm : Form
                     // Past 180,000 characters the log keeps only its last 120,000, so a
                     // 180,050-character log drops its first 60,050.
                     if (setupDiagnostics.TextLength > 180_000)
-                    {
-                        string text = setupDiagnostics.Text;
-                        setupDiagnostics.Text = text[^120_000..];
-                    }
+                        setupDiagnostics.Text = setupDiagnostics.Text[^120_000..];
                     setupDiagnostics.AppendText(line + Environment.NewLine);
                 });
                 string selected = await PublicSetupService.BuildAsync(root, setupRom.Text, progress, setupCancellation.Token);

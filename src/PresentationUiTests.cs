@@ -247,8 +247,7 @@ internal static class PresentationUiTests
             }
             var applyButton = Controls(captured).OfType<Button>().Single(c => c.AccessibleName == "Apply settings");
             var revertButton = Controls(captured).OfType<Button>().Single(c => c.AccessibleName == "Revert changes");
-            var relation = "Apply and Revert remain separate and visible at " + label;
-            Require(relation, !applyButton.Bounds.IntersectsWith(revertButton.Bounds) &&
+            Require("Apply and Revert remain separate and visible at " + label, !applyButton.Bounds.IntersectsWith(revertButton.Bounds) &&
                 applyButton.Right <= applyButton.Parent!.ClientSize.Width && revertButton.Left >= 0);
             captured.Close();
         }

@@ -86,7 +86,7 @@ internal static class Program
                     info.ArgumentList.Add(frames);
                 }
                 info.RedirectStandardOutput = info.RedirectStandardError = true;
-                using var process = System.Diagnostics.Process.Start(info) ??
+                using var process = Process.Start(info) ??
                     throw new IOException("Launch helper did not start.");
                 // Both pipes are read before waiting. A child that fills an unread pipe would
                 // block, and the wait would then run out.
@@ -125,7 +125,7 @@ internal static class Program
                 form.StartPosition = FormStartPosition.Manual;
                 // The window is placed far off-screen and kept out of the taskbar. It is still
                 // really shown, so Shown fires and the controls get laid out.
-                form.Location = new System.Drawing.Point(-30000, -30000);
+                form.Location = new Point(-30000, -30000);
                 form.ShowInTaskbar = false;
                 // The test runs once the form is shown. Closing in finally ends Application.Run
                 // whether the test passes or throws.
@@ -160,7 +160,7 @@ internal static class Program
                     throw new ArgumentException("Presentation GUI tests require an explicit disposable source profile.");
                 int uiResult = 1;
                 form.StartPosition = FormStartPosition.Manual;
-                form.Location = new System.Drawing.Point(-30000, -30000);
+                form.Location = new Point(-30000, -30000);
                 form.ShowInTaskbar = false;
                 form.Shown += (_, _) =>
                 {
@@ -188,7 +188,7 @@ internal static class Program
                     throw new ArgumentException("QoL GUI tests require an explicit disposable source profile.");
                 int uiResult = 1;
                 form.StartPosition = FormStartPosition.Manual;
-                form.Location = new System.Drawing.Point(-30000, -30000);
+                form.Location = new Point(-30000, -30000);
                 form.ShowInTaskbar = false;
                 form.Shown += (_, _) =>
                 {
@@ -216,7 +216,7 @@ internal static class Program
                     throw new ArgumentException("UI interaction tests require an explicit copied profile.");
                 int uiResult = 1;
                 form.StartPosition = FormStartPosition.Manual;
-                form.Location = new System.Drawing.Point(-30000, -30000);
+                form.Location = new Point(-30000, -30000);
                 form.ShowInTaskbar = false;
                 form.Shown += (_, _) =>
                 {
@@ -243,7 +243,7 @@ internal static class Program
             {
                 Directory.CreateDirectory(capture);
                 form.StartPosition = FormStartPosition.Manual;
-                form.Location = new System.Drawing.Point(-30000, -30000);
+                form.Location = new Point(-30000, -30000);
                 form.ShowInTaskbar = false;
                 // One page is captured per tick, in this order. With 250 ms ticks, eight pages
                 // plus the closing tick take about 2.25 seconds.

@@ -64,7 +64,7 @@ internal static class PublicSetupTests
             && File.ReadAllBytes(setup).AsSpan().SequenceEqual(setupBytes));
 
         var issuedGameCases = false;
-        var guiProfile = (string?)null;
+        string? guiProfile = null;
         // The valid cases run only with an owned ROM; issuedGameCases records in the report
         // whether they ran.
         if (romPath is not null)
@@ -103,7 +103,7 @@ internal static class PublicSetupTests
             Assert("Adoption preserves original source-build files", originalSource.All(f => PublicSetupService.HashFile(f.Key) == f.Value));
             Assert("No ROM copied into source profile", !Directory.EnumerateFiles(disposableProfile, "*", SearchOption.AllDirectories).Any(f => Path.GetExtension(f) is ".sfc" or ".smc"));
 
-            var edited = snapshot.Settings.DeepCopy().DeepCopy();
+            var edited = snapshot.Settings.DeepCopy();
             edited.XpMultiplierPercent = 250;
             edited.GoldMultiplierPercent = 300;
             edited.MovementSpeedPercent = 225;

@@ -27,14 +27,11 @@ internal static class Theme
         => new("Georgia", size);
 
     public static Label Text(string text, float size = 11, Color? color = null, FontStyle style = FontStyle.Regular)
-    {
-        var label = new Label
+        => new()
         {
             Text = text, AutoSize = true, Font = Body(size, style), ForeColor = color ?? Ink,
             BackColor = Color.Transparent, UseMnemonic = false, Margin = new Padding(0, 0, 0, 8)
         };
-        return label;
-    }
 
     /// <summary>
     /// AccessibleName copies the caption so screen readers announce the button text.

@@ -38,7 +38,7 @@ public static class ProfileUpdateService
         // The timestamp plus eight hex characters of a GUID keeps names from colliding.
         // CreateDirectory does not fail if the folder already exists, but the File.Copy and
         // CreateNew calls below do.
-        var final = System.IO.Path.Combine(Path.GetDirectoryName(setupRoot)!, $"{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")}-update-{Guid.NewGuid().ToString("N")[..8]}");
+        var final = Path.Combine(Path.GetDirectoryName(setupRoot)!, $"{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")}-update-{Guid.NewGuid().ToString("N")[..8]}");
         Directory.CreateDirectory(final);
         foreach (var (relative, hash) in inventory)
         {
