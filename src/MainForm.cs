@@ -853,9 +853,9 @@ public sealed class MainForm : Form
         {
             BindingRow(slotTable, action.Label,
                 s => HotkeyCatalog.GetSlot(s.HotkeyBindings[action.Id].Keyboard, slots.SelectedIndex),
-                (s, v) => s.HotkeyBindings[action.Id] = s.HotkeyBindings[action.Id] with { Keyboard = HotkeyCatalog.SetSlot(s.HotkeyBindings[action.Id].Keyboard, slots.SelectedIndex, 20, v) },
+                (s, v) => s.HotkeyBindings[action.Id] = s.HotkeyBindings[action.Id] with { Keyboard = HotkeyCatalog.SetSlot(s.HotkeyBindings[action.Id].Keyboard, slots.SelectedIndex, action.Slots, v) },
                 s => HotkeyCatalog.GetSlot(s.HotkeyBindings[action.Id].Controller, slots.SelectedIndex),
-                (s, v) => s.HotkeyBindings[action.Id] = s.HotkeyBindings[action.Id] with { Controller = HotkeyCatalog.SetSlot(s.HotkeyBindings[action.Id].Controller, slots.SelectedIndex, 20, v) });
+                (s, v) => s.HotkeyBindings[action.Id] = s.HotkeyBindings[action.Id] with { Controller = HotkeyCatalog.SetSlot(s.HotkeyBindings[action.Id].Controller, slots.SelectedIndex, action.Slots, v) });
         }
         // Changing the slot re-runs populate under the loading flag, so the rows show the new
         // slot's bindings without marking the form dirty.
