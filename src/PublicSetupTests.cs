@@ -222,11 +222,4 @@ internal static class PublicSetupTests
             JsonSerializer.Serialize(new { valid = true, count = checks.Count, issuedGameCases, pgoIncomplete = false, isolated, disposableProfile = guiProfile, checks }, new JsonSerializerOptions { WriteIndented = true }));
         return 0;
     }
-
-    // Reports progress synchronously on the calling thread so every line is
-    // handled before the build result is checked.
-    internal sealed class InlineProgress(Action<string> action) : IProgress<string>
-    {
-        public void Report(string value) => action(value);
-    }
 }

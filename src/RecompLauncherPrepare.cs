@@ -56,7 +56,7 @@ internal static class RecompLauncherPrepare
                     return Fail($"Missing build tools: {string.Join(", ", missing)}. Install Git, Python 3.11+, Rust (rustup), CMake, Ninja and LLVM Clang, add them to PATH, then run setup again. See BUILDING.md.");
                 Report(.03, "Building the game from your ROM. This takes 15 to 30 minutes the first time.");
                 var started = Stopwatch.StartNew();
-                var progress = new PublicSetupTests.InlineProgress(line =>
+                var progress = new InlineProgress(line =>
                 {
                     // Time-based estimate: .03 + .9 × min(1, elapsed / 30 min), capped at .93. At
                     // 15 minutes that gives .03 + .45 = .48; after 30 minutes it stays at .93
